@@ -29,7 +29,7 @@ namespace OBRETIX.Core.TO.WTSocket
 
                 using (var client = new WTWebSocketClient(true, logger))
                 {
-                    var uri = new Uri("ws://203.0.113.10:15243/relay");
+                    var uri = new Uri(Environment.GetEnvironmentVariable("WTSOCKET_URI") ?? "ws://203.0.113.10:15243/relay");
                     client.TextFrame += Client_TextFrame;
                     client.ConnectionOpened += Client_ConnectionOpened;
                     client.OpenBlocking(uri);

@@ -1,0 +1,7 @@
+namespace OBRETIX.Core.TO
+{
+    public enum ConditionStatus
+    {
+        NONE
+    }
+}
