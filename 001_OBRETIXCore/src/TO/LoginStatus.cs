@@ -1,0 +1,9 @@
+namespace OBRETIX.Core.TO
+{
+    public enum LoginStatus
+    {
+        OK,
+        ERROR,
+        ACCOUNT_VALIDATION
+    }
+}
