@@ -25,16 +25,8 @@ namespace OBRETIX.Core.TO
         }
 
         private string id;
-        private string eventTypeId;
-        private string eventTypeName;
         private string eventId;
-        private string eventName;
-        private string venue;
-        private string competitionName;
-        private string name;
         private DateTime startDate;
-        private string countryFlag;
-        private string countryCode;
         private int order;
         private List<SelectionInfo> selections;
         private ObservableCollection<OBRETIX.Core.TO.Alerts.Condition> conditions;
@@ -49,20 +41,16 @@ namespace OBRETIX.Core.TO
         private string sel2;
         private string sel3;
 
+        /// <summary>
+        /// The names, venue, competition and country are accepted but not kept: nothing reads them
+        /// from the row.
+        /// </summary>
         public MarketInfo(string id, string eventTypeId, string eventTypeName, string eventId, string eventName, string venue, string competitionName, string name, DateTime startDate, double totalMatched, string countryFlag, string countryCode, int order)
         {
             this.id = id;
-            this.eventTypeId = eventTypeId;
-            this.eventTypeName = eventTypeName;
             this.eventId = eventId;
-            this.eventName = eventName;
-            this.venue = venue;
-            this.competitionName = competitionName;
-            this.name = name;
             this.startDate = startDate;
             this.totalMatched = totalMatched;
-            this.countryFlag = countryFlag;
-            this.countryCode = countryCode;
             this.order = order;
             this.status = MarketStatus.INACTIVE;
             this.selections = new List<SelectionInfo>();
@@ -74,54 +62,14 @@ namespace OBRETIX.Core.TO
             get { return this.id; }
         }
 
-        public string EventTypeId
-        {
-            get { return this.eventTypeId; }
-        }
-
-        public string EventTypeName
-        {
-            get { return this.eventTypeName; }
-        }
-
         public string EventId
         {
             get { return this.eventId; }
         }
 
-        public string EventName
-        {
-            get { return this.eventName; }
-        }
-
-        public string Venue
-        {
-            get { return this.venue; }
-        }
-
-        public string CompetitionName
-        {
-            get { return this.competitionName; }
-        }
-
-        public string Name
-        {
-            get { return this.name; }
-        }
-
         public DateTime StartDate
         {
             get { return this.startDate; }
-        }
-
-        public string CountryFlag
-        {
-            get { return this.countryFlag; }
-        }
-
-        public string CountryCode
-        {
-            get { return this.countryCode; }
         }
 
         public int Order

@@ -19,7 +19,6 @@ namespace OBRETIX.Core.TO
         private long id;
         private string name;
         private double handicap;
-        private int sort;
         private double? backOdd;
         private double? layOdd;
 
@@ -28,7 +27,6 @@ namespace OBRETIX.Core.TO
             this.id = id;
             this.name = name;
             this.handicap = handicap;
-            this.sort = sort;
         }
 
         public long Id
@@ -44,11 +42,6 @@ namespace OBRETIX.Core.TO
         public double Handicap
         {
             get { return this.handicap; }
-        }
-
-        public int Sort
-        {
-            get { return this.sort; }
         }
 
         public double? BackOdd

@@ -34,11 +34,6 @@ namespace OBRETIX.Core.TO.APIStatus
             get { return this.name; }
         }
 
-        public int Count
-        {
-            get { return this.count; }
-        }
-
         public int LateCount
         {
             get { return this.lateCount; }
@@ -52,11 +47,6 @@ namespace OBRETIX.Core.TO.APIStatus
         public double AverageMs
         {
             get { return this.averageMs; }
-        }
-
-        public int ExpectedMs
-        {
-            get { return this.expectedMs; }
         }
 
         public bool IsLate
@@ -74,11 +64,9 @@ namespace OBRETIX.Core.TO.APIStatus
             {
                 this.lateCount++;
             }
-            OnPropertyChanged("Count");
             OnPropertyChanged("LateCount");
             OnPropertyChanged("LastMs");
             OnPropertyChanged("AverageMs");
-            OnPropertyChanged("ExpectedMs");
             OnPropertyChanged("IsLate");
         }
     }
