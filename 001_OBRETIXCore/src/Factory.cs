@@ -15,7 +15,7 @@ using System.Threading;
 using System.Globalization;
 using OBRETIX.Core.TO.APIStatus;
 using OBRETIX.Core.EvvoTroWCF;
-using WT.BetfairAPI.TO;
+using OBRETIX.BetfairAPI.TO;
 using OBRETIX.Core.TO.SportsData;
 using WT.BetfairSwagger.Model;
 using System.IO;
@@ -178,9 +178,7 @@ namespace OBRETIX.Core
             {
                 this.options = new UserOptions();
             }
-            // runDate is MaxValue here, and nothing shown sets it. So every "runDate < x" check in
-            // this file is false, and every "x > runDate" filter matches nothing.
-            runDate = DateTime.MaxValue;
+            runDate = DateTime.Now;
 
             allMarkets = new ConcurrentDictionary<string, Market>();
             markets = new ConcurrentDictionary<string, MarketInfo>();
@@ -631,7 +629,7 @@ namespace OBRETIX.Core
                 List<string> keys = new List<string>();
                 foreach (Market market in allMarkets.Values)
                 {
-                    if (market.Status == WT.BetfairAPI.TO.MarketStatus.CLOSED || (market.UnmatchedBets.Count == 0 && market.Bets.Count == 0 && !market.IsOpen))
+                    if (market.Status == OBRETIX.BetfairAPI.TO.MarketStatus.CLOSED || (market.UnmatchedBets.Count == 0 && market.Bets.Count == 0 && !market.IsOpen))
                     {
                         keys.Add(market.Id);
                     }
@@ -2343,7 +2341,6 @@ namespace OBRETIX.Core
                             sel.Level = market.Profit + ((market.Profit > 0) ? (((double)sel.BackOdd) - 1) * market.Profit : (((double)sel.LayOdd) - 1) * market.Profit);
                         }
                     }
-                    // Never runs while runDate is MaxValue, since no start date is later than it.
                     if (UserOptions.AllowSounds && runDate < market.StartDate)
                     {
                         if (!market.HasCashOut && hedge != 0 && market.IsSoundCashOutOn)
