@@ -644,6 +644,7 @@ namespace OBRETIX.Core
                     }
                     bool oldBool;
                     subscribeMarketIds.TryRemove(key, out oldBool);
+                    marketFullIdsCall.TryRemove(key, out _);
                 }
 
                 logger.SetLog("clearData", DateTime.Now.Subtract(start).TotalMilliseconds);
@@ -2594,6 +2595,7 @@ namespace OBRETIX.Core
                                 long offerId = betResults.OfferIds.ElementAt(i).Value;
                                 Bet bet = bets.ElementAt(i);
                                 var innerBet = new Bet(offerId.ToString(), "", bet.MarketId, bet.SelectionId, bet.SelectionName, bet.Side, bet.Odd, bet.Stake, bet.PersistenceType, bet.Handicap, bet.PlacedDate, bet.IsLine);
+                                innerBet.IsHedge = bet.IsHedge;
                                 market.ProcessingBetsAdd(innerBet);
                                 if (betResults.BetDelay > 0)
                                 {
@@ -2637,10 +2639,13 @@ namespace OBRETIX.Core
                     cashOut.IsBetfairErrorsVisible = true;
                     cashOut.ErrorBetfair = "Error  >  " + ex.Message;
                 }
-                // Local processing entries are removed on every path once the call has finished.
-                foreach (var bet in bets)
+                finally
                 {
-                    market.ProcessingBetsRemove(bet);
+                    // Local processing entries are removed on every path once the call has finished.
+                    foreach (var bet in bets)
+                    {
+                        market.ProcessingBetsRemove(bet);
+                    }
                 }
             }
             catch (Exception ex)

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 using OBRETIX.BetfairAPI.TO;
 
 namespace OBRETIX.WhiteLabelApi.TO
@@ -9,6 +10,8 @@ namespace OBRETIX.WhiteLabelApi.TO
     /// </summary>
     public class BetChange
     {
+        private string selectionKey;
+
         [JsonProperty("id")]
         public string Id { get; set; }
         [JsonProperty("marketId")]
@@ -18,10 +21,15 @@ namespace OBRETIX.WhiteLabelApi.TO
         [JsonProperty("handicap")]
         public double Handicap { get; set; }
         /// <summary>
-        /// "selectionId_handicap", e.g. "47972_0".
+        /// "selectionId_handicap", e.g. "47972_0"; built from SelectionId and Handicap when the
+        /// server sends none.
         /// </summary>
         [JsonProperty("selectionKey")]
-        public string SelectionKey { get; set; }
+        public string SelectionKey
+        {
+            get { return this.selectionKey ?? string.Format(CultureInfo.InvariantCulture, "{0}_{1}", this.SelectionId, this.Handicap); }
+            set { this.selectionKey = value; }
+        }
         [JsonProperty("status")]
         public string Status { get; set; }
         [JsonProperty("side")]

@@ -34,6 +34,11 @@ namespace OBRETIX.WhiteLabelApi
         private readonly Dictionary<string, string> deviceTokens;
         private readonly HttpClient http;
         private readonly ConcurrentDictionary<string, ClientWebSocket> sockets = new ConcurrentDictionary<string, ClientWebSocket>();
+        private readonly SemaphoreSlim sendGate = new SemaphoreSlim(1);
+        /// <summary>
+        /// Times are read as local time, the clock Factory compares them with.
+        /// </summary>
+        private static readonly JsonSerializerSettings Json = new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Local };
         private string sessionToken;
 
         /// <summary>
@@ -249,7 +254,7 @@ namespace OBRETIX.WhiteLabelApi
                 {
                     throw new HttpRequestException(string.Format("{0} {1}: {2}", (int)response.StatusCode, path, text));
                 }
-                return JsonConvert.DeserializeObject<T>(text);
+                return JsonConvert.DeserializeObject<T>(text, Json);
             }
         }
 
@@ -299,7 +304,7 @@ namespace OBRETIX.WhiteLabelApi
                     {
                         string text = Encoding.UTF8.GetString(message.ToArray());
                         message.SetLength(0);
-                        onMessage(JsonConvert.DeserializeObject<T>(text));
+                        onMessage(JsonConvert.DeserializeObject<T>(text, Json));
                     }
                 }
             }
@@ -316,15 +321,27 @@ namespace OBRETIX.WhiteLabelApi
             socket.Dispose();
         }
 
+        /// <summary>
+        /// Sends one message at a time. While the socket is down nothing is sent: its reconnect
+        /// subscribes everything again.
+        /// </summary>
         private async Task SendTextAsync(string name, object message)
         {
             ClientWebSocket socket;
             if (!this.sockets.TryGetValue(name, out socket))
             {
-                throw new InvalidOperationException("The " + name + " socket is not open.");
+                return;
             }
             var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message));
-            await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, this.token);
+            await this.sendGate.WaitAsync();
+            try
+            {
+                await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, this.token);
+            }
+            finally
+            {
+                this.sendGate.Release();
+            }
         }
     }
 }

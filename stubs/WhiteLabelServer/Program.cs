@@ -69,7 +69,7 @@ api.MapGet("/catalogues", (string eventTypeId, int numMarkets, bool orderVolume)
 });
 
 // Bets are held as PLACED and never matched; offer ids follow the request order.
-api.MapPost("/markets/{marketId}/bets", async (HttpRequest request, string marketId, List<BetIn> placed) =>
+api.MapPost("/markets/{marketId}/bets", (HttpRequest request, string marketId, List<BetIn> placed) =>
 {
     if (!markets.ContainsKey(marketId))
     {
@@ -85,7 +85,8 @@ api.MapPost("/markets/{marketId}/bets", async (HttpRequest request, string marke
             "PLACED", b.Side, b.PersistenceType, DateTime.UtcNow, b.Price, null, 0, size);
         offerIds[b.BetUuid] = id;
     }
-    await PushBets(user);
+    // The bets push follows the answer, as the offer ids reach the client first.
+    request.HttpContext.Response.OnCompleted(() => PushBets(user));
     return Results.Json(new { status = "OK", betDelay = 0, offerIds });
 });
 api.MapPost("/markets/{marketId}/cancel", async (HttpRequest request, string marketId, List<CancelIn> cancels) =>

@@ -94,6 +94,24 @@ namespace OBRETIX.Tests
             market.UnmatchedBetsRemove(bet);
             Assert.Empty(market.UnmatchedBets);
             Assert.Empty(market.ProcessingBets);
+
+            Bet hedge = NewBet("43");
+            hedge.IsHedge = true;
+            market.ProcessingBetsAdd(hedge);
+            market.UnmatchedBetsAdd(NewBet("43"));
+            Assert.True(market.UnmatchedBets[0].IsHedge);
+        }
+
+        [Fact]
+        public void BetDelayEndsAtItsEndTime()
+        {
+            var market = new Market("1.1", "1", "Soccer", "9", "A v B", "GB", "", "", "", "Match Odds", DateTime.Now, false, 0, true, "", "MATCH_ODDS", new Options(), null, false, 0);
+            market.BetDelayEnd = DateTime.Now.AddSeconds(5);
+            market.IsBetDelay = true;
+            Assert.True(market.IsBetDelay);
+
+            market.BetDelayEnd = DateTime.Now.AddSeconds(-1);
+            Assert.False(market.IsBetDelay);
         }
 
         private static Bet NewBet(string id)

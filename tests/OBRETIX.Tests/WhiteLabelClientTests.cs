@@ -91,6 +91,7 @@ namespace OBRETIX.Tests
             Assert.Equal("PLACED", (await this.client.CheckBetStatus(new[] { id }))[id]);
             var bet = Assert.Single(await this.client.GetCurrentBets(new List<long> { id }));
             Assert.Equal(("1.301", "101_0", "PLACED", 10.0), (bet.MarketId, bet.SelectionKey, bet.Status, bet.SizeRemaining));
+            Assert.Equal(DateTimeKind.Local, bet.PlacedDate.Kind);
             Assert.Contains((await this.bets.Task.WaitAsync(Wait)).CurrentBets, b => b.Id == bet.Id);
 
             var cancel = new CancelRequest { SelectionId = 101, Handicap = "0.00", Price = 2.1, OfferId = id };

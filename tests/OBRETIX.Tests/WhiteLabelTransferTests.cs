@@ -57,6 +57,14 @@ namespace OBRETIX.Tests
         }
 
         [Fact]
+        public void BetChangeBuildsItsSelectionKeyWhenNoneIsSent()
+        {
+            var sent = JsonConvert.DeserializeObject<BetChange>("{\"selectionKey\":\"7_1.5\",\"selectionId\":7}");
+            var built = new BetChange { SelectionId = 47972, Handicap = -1.5 };
+            Assert.Equal(("7_1.5", "47972_-1.5"), (sent.SelectionKey, built.SelectionKey));
+        }
+
+        [Fact]
         public void PlaceBetResponseLeavesMissingFieldsUnset()
         {
             var r = JsonConvert.DeserializeObject<PlaceBetResponse>("{'status':'FAIL','error':'INSUFFICIENT_FUNDS'}");

@@ -527,12 +527,15 @@ namespace OBRETIX.Core.TO
             }
         }
 
+        /// <summary>
+        /// A bet delay lasts until BetDelayEnd.
+        /// </summary>
         public bool IsBetDelay
         {
-            get { return this.isBetDelay; }
+            get { return this.isBetDelay && DateTime.Now < BetDelayEnd; }
             set
             {
-                if (this.isBetDelay != value)
+                if (IsBetDelay != value)
                 {
                     this.isBetDelay = value;
                     OnPropertyChanged("IsBetDelay");
@@ -627,8 +630,15 @@ namespace OBRETIX.Core.TO
             Add(this.bets, bet);
         }
 
+        /// <summary>
+        /// A bet sent as a hedge stays one when the stream reports it.
+        /// </summary>
         public void UnmatchedBetsAdd(Bet bet)
         {
+            lock (this.lockBets)
+            {
+                bet.IsHedge = bet.IsHedge || this.processingBets.Any(l => l.Id == bet.Id && l.IsHedge);
+            }
             Add(this.unmatchedBets, bet);
         }
 
