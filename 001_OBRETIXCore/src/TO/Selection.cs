@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
+using System.Linq;
 using System.Windows.Media;
 using OBRETIX.BetfairAPI.TO;
 using OBRETIX.WhiteLabelApi.TO;
@@ -429,16 +430,8 @@ namespace OBRETIX.Core.TO
                 rung.BackSize = backSizes.TryGetValue(rung.Odd, out size) ? size : 0;
                 rung.LaySize = laySizes.TryGetValue(rung.Odd, out size) ? size : 0;
             }
-            double backTotal = 0;
-            double layTotal = 0;
-            foreach (double size in backSizes.Values)
-            {
-                backTotal += size;
-            }
-            foreach (double size in laySizes.Values)
-            {
-                layTotal += size;
-            }
+            double backTotal = backSizes.Values.Sum();
+            double layTotal = laySizes.Values.Sum();
             Wom = backTotal + layTotal > 0 ? backTotal / (backTotal + layTotal) * 100 : 0;
         }
 
