@@ -1487,9 +1487,45 @@ namespace OBRETIX.Core
             return refreshMarkets;
         }
 
+        /// <summary>
+        /// Search hits grouped by sport in the order found, each event with its top markets as
+        /// leaves. A non-empty eventType keeps that sport only. Errors give an empty list.
+        /// </summary>
         public async Task<List<EventTypeFavorite>> SearchMarkets(string textQuery, string eventType)
         {
             List<EventTypeFavorite> results = new List<EventTypeFavorite>();
+            try
+            {
+                var response = await whiteLabelClient.Search(textQuery);
+                if (response != null && response.Content != null)
+                {
+                    foreach (var content in response.Content.Where(l => string.IsNullOrEmpty(eventType) || l.EventTypeId == eventType))
+                    {
+                        EventTypeFavorite sport = results.FirstOrDefault(l => l.Id == content.EventTypeId);
+                        if (sport == null)
+                        {
+                            sport = new EventTypeFavorite(content.EventTypeId, content.SportName);
+                            results.Add(sport);
+                        }
+                        var item = new TreeItem(this, content.EventId, content.Name, content.IsRace ? "RACE" : "EVENT", content.EventTypeId)
+                        {
+                            Level = sport.Level + 1
+                        };
+                        if (content.TopMarkets != null)
+                        {
+                            foreach (var market in content.TopMarkets.OrderBy(l => l.MarketStartTime))
+                            {
+                                item.Children.Add(new TreeItem(this, market.MarketId, market.MarketName, true, "MARKET", null));
+                            }
+                        }
+                        sport.Children.Add(item);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                results.Clear();
+            }
             return results;
         }
 
@@ -2503,6 +2539,10 @@ namespace OBRETIX.Core
                     {
                         throw new Exception($"Maximum stake allowed: {maxMinBet.MaxBetSize:0}");
                     }
+                }
+                // Every stake is checked before any bet is marked as processing.
+                foreach (var b in bets)
+                {
                     betsCount++;
                     // Temporary local id so the bet can be tracked as processing until the server
                     // returns an offer id.
@@ -2842,6 +2882,13 @@ namespace OBRETIX.Core
                 if (info != null)
                 {
                     info.ProcessWhiteLabelMarketChangeCommand(mc, runDate);
+                }
+
+                // Rows of the Recent filter are not in markets; they follow the same pushes.
+                var recent = recentFilter.Markets.FirstOrDefault(l => l.Id == mc.Id);
+                if (recent != null)
+                {
+                    recent.ProcessWhiteLabelMarketChangeCommand(mc, runDate);
                 }
 
                 if (allMarkets.TryGetValue(mc.Id, out var market))
