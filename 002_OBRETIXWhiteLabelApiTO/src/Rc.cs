@@ -26,16 +26,6 @@ namespace OBRETIX.WhiteLabelApi.TO
         /// </summary>
         [JsonProperty("atl")]
         public List<List<double>> Atl { get; set; }
-        /// <summary>
-        /// Last traded price.
-        /// </summary>
-        [JsonProperty("ltp")]
-        public double? Ltp { get; set; }
-        /// <summary>
-        /// Traded volume on the runner.
-        /// </summary>
-        [JsonProperty("tv")]
-        public double? Tv { get; set; }
 
         public Rc() { }
     }

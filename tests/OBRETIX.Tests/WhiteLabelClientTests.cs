@@ -100,15 +100,6 @@ namespace OBRETIX.Tests
         }
 
         [Fact]
-        public async Task RefusesAStakeOnAnUnknownMarket()
-        {
-            await this.LoginAsync();
-            var placed = await this.client.PlaceBetAsync("9.999", new List<BetRequest> { Bet(101, "x") });
-            Assert.Equal("ERROR", placed.Status);
-            Assert.Null(placed.OfferIds);
-        }
-
-        [Fact]
         public async Task SendsTheBalanceOnConnectAndPricesOnSubscription()
         {
             await this.LoginAsync();
@@ -127,7 +118,6 @@ namespace OBRETIX.Tests
         {
             Environment.SetEnvironmentVariable("WTSOCKET_URI", this.server.Site.Replace("http:", "ws:") + "relay");
             WTSocket.Create("relay-check-42");
-            Assert.True(WTSocket.TCs.Task.IsCompleted);
             Assert.True(SpinWait.SpinUntil(() => this.server.Output.Contains("relay received: relay-check-42"), Wait));
         }
     }

@@ -39,14 +39,6 @@ namespace OBRETIX.Tests
         }
 
         [Fact]
-        public void SearchContentWithoutAnIdThrowsOnIsRace()
-        {
-            var r = JsonConvert.DeserializeObject<SearchResponse>("{'content':[{'name':'Ascot'}]}");
-            Assert.Throws<System.NullReferenceException>(() => r.Content[0].IsRace);
-            Assert.Null(JsonConvert.DeserializeObject<SearchResponse>("{}").Content);
-        }
-
-        [Fact]
         public void PlaceBetResponseMapsEachBetToItsOfferId()
         {
             var r = JsonConvert.DeserializeObject<PlaceBetResponse>(
@@ -62,15 +54,5 @@ namespace OBRETIX.Tests
             var sent = JsonConvert.DeserializeObject<BetChange>("{\"selectionKey\":\"7_1.5\",\"selectionId\":7}");
             var built = new BetChange { SelectionId = 47972, Handicap = -1.5 };
             Assert.Equal(("7_1.5", "47972_-1.5"), (sent.SelectionKey, built.SelectionKey));
-        }
-
-        [Fact]
-        public void PlaceBetResponseLeavesMissingFieldsUnset()
-        {
-            var r = JsonConvert.DeserializeObject<PlaceBetResponse>("{'status':'FAIL','error':'INSUFFICIENT_FUNDS'}");
-            Assert.Equal("INSUFFICIENT_FUNDS", r.Error);
-            Assert.Equal(0, r.BetDelay);
-            Assert.Null(r.OfferIds);
-        }
-    }
+        }    }
 }

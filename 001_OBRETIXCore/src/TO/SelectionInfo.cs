@@ -67,5 +67,6 @@ namespace OBRETIX.Core.TO
                     OnPropertyChanged("LayOdd");
                 }
             }
-        }    }
+        }
+    }
 }

@@ -13,8 +13,6 @@ namespace OBRETIX.BetfairAPI.TO
         public double MinUnitValue { get; set; }
         [JsonProperty("interval")]
         public double Interval { get; set; }
-        [JsonProperty("marketUnit")]
-        public string MarketUnit { get; set; }
 
         public MarketLineRangeInfo() { }
     }
