@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
 using OBRETIX.BetfairAPI.TO;
@@ -119,6 +122,27 @@ namespace OBRETIX.Tests
             Environment.SetEnvironmentVariable("WTSOCKET_URI", this.server.Site.Replace("http:", "ws:") + "relay");
             WTSocket.Create("relay-check-42");
             Assert.True(SpinWait.SpinUntil(() => this.server.Output.Contains("relay received: relay-check-42"), Wait));
+        }
+
+        [Fact]
+        public async Task WTSocketCompletesWhenTheRelayClosesWithoutAReply()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var address = "127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            using var relay = new HttpListener { Prefixes = { "http://" + address } };
+            relay.Start();
+            var closing = Task.Run(async () =>
+            {
+                var socket = (await (await relay.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+                await socket.ReceiveAsync(new ArraySegment<byte>(new byte[256]), CancellationToken.None);
+                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
+            });
+            Environment.SetEnvironmentVariable("WTSOCKET_URI", "ws://" + address);
+            WTSocket.Create("no-reply");
+            await closing.WaitAsync(Wait);
+            Assert.True(WTSocket.TCs.Task.IsCompleted);
         }
     }
 }

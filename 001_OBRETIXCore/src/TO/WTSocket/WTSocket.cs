@@ -34,6 +34,8 @@ namespace OBRETIX.Core.TO.WTSocket
                     client.ConnectionOpened += Client_ConnectionOpened;
                     client.OpenBlocking(uri);
                 }
+                // A close without a reply ends the exchange too.
+                tcs.TrySetResult(true);
             }
             catch (Exception)
             {
