@@ -119,7 +119,7 @@ namespace OBRETIX.Core
         /// Queue of market changes to apply on the refresh-bag timer rather than on the caller's
         /// thread.
         /// </summary>
-        private ConcurrentBag<BagItem> bagItems;
+        private ConcurrentQueue<BagItem> bagItems;
 
         private readonly DateTime dateInitSoftware;
         private BetfairStatus betfairStatus;
@@ -190,7 +190,7 @@ namespace OBRETIX.Core
             refreshBetsTimer = new Timer(new TimerCallback(RefreshBetsCallback), null, Timeout.Infinite, Timeout.Infinite);
             refreshTokenTimer = new Timer(new TimerCallback(RefreshTokenCallback), null, Timeout.Infinite, Timeout.Infinite);
             refreshBagTimer = new Timer(new TimerCallback(RefreshBagCallback), null, Timeout.Infinite, Timeout.Infinite);
-            bagItems = new ConcurrentBag<BagItem>();
+            bagItems = new ConcurrentQueue<BagItem>();
 
             marketInfoIdsCall = new ConcurrentDictionary<string, string>();
             marketFullIdsCall = new ConcurrentDictionary<string, string>();
@@ -330,7 +330,7 @@ namespace OBRETIX.Core
                     }
                     else
                     {
-                        bagItems.Add(new BagItem(market, market.LastMarketChange));
+                        bagItems.Enqueue(new BagItem(market, market.LastMarketChange));
                     }
                 }
             }
@@ -471,20 +471,21 @@ namespace OBRETIX.Core
         }
 
         /// <summary>
-        /// Tries nested area nodes first, then top-level area nodes. The name is placed into the
-        /// XPath literal as given.
+        /// Tries nested area nodes first, then top-level area nodes. The name is quoted as an XPath
+        /// string, e.g. Cote d'Ivoire as concat('Cote d', "'", 'Ivoire', '').
         /// </summary>
         public string GetResourceCompetitioSoccer(string countryName)
         {
             string res = "Resources/world.png";
-            XmlNodeList node = xmlFlags.SelectNodes(string.Format("areas/area/area[@name='{0}']", countryName));
+            string name = "concat('" + countryName?.Replace("'", "', \"'\", '") + "', '')";
+            XmlNodeList node = xmlFlags.SelectNodes(string.Format("areas/area/area[@name={0}]", name));
             if (node.Count > 0)
             {
                 res = string.Format("Resources/{0}.png", node[0].Attributes["area_id"].Value);
             }
             else
             {
-                node = xmlFlags.SelectNodes(string.Format("areas/area[@name='{0}']", countryName));
+                node = xmlFlags.SelectNodes(string.Format("areas/area[@name={0}]", name));
                 if (node.Count > 0)
                 {
                     res = string.Format("Resources/{0}.png", node[0].Attributes["area_id"].Value);
@@ -528,6 +529,10 @@ namespace OBRETIX.Core
                         catch
                         {
 
+                        }
+                        finally
+                        {
+                            webClient.Dispose();
                         }
                     };
 
@@ -723,7 +728,7 @@ namespace OBRETIX.Core
                 while (!bagItems.IsEmpty)
                 {
                     BagItem item;
-                    if (bagItems.TryTake(out item))
+                    if (bagItems.TryDequeue(out item))
                     {
                         ProcessWhiteLabelMarketChangeCommand(item.Market, item.Change);
                     }
@@ -776,7 +781,8 @@ namespace OBRETIX.Core
 
         /// <summary>
         /// Sockets start in a fixed order: prices and ladder, then bets, then balance. Any failure
-        /// re-locks the session and returns that step's error, leaving the later sockets unstarted.
+        /// re-locks the session, stops the sockets already started, as Logout does, and returns
+        /// that step's error, leaving the later sockets unstarted.
         /// </summary>
         public async Task<LoginResult> ProcessLogin(string username, WhiteLabelApi.TO.LoginResponse loginResponse)
         {
@@ -807,6 +813,7 @@ namespace OBRETIX.Core
                 catch
                 {
                     isLocked = true;
+                    cancellationTokenSource.Cancel(false);
                     loginResult.Status = LoginStatus.ERROR;
                     loginResult.Error = "EXCEPTION: FAIL START PRICES WS";
                     return loginResult;
@@ -819,6 +826,7 @@ namespace OBRETIX.Core
                 catch
                 {
                     isLocked = true;
+                    cancellationTokenSource.Cancel(false);
                     loginResult.Status = LoginStatus.ERROR;
                     loginResult.Error = "EXCEPTION: FAIL START BETS WS";
                     return loginResult;
@@ -831,6 +839,7 @@ namespace OBRETIX.Core
                 catch
                 {
                     isLocked = true;
+                    cancellationTokenSource.Cancel(false);
                     loginResult.Status = LoginStatus.ERROR;
                     loginResult.Error = "EXCEPTION: FAIL START BALANCE WS";
                     return loginResult;
@@ -855,6 +864,7 @@ namespace OBRETIX.Core
             catch (Exception)
             {
                 isLocked = true;
+                cancellationTokenSource.Cancel(false);
                 loginResult.Status = LoginStatus.ERROR;
                 loginResult.Error = "EXCEPTION: TRY AGAIN";
             }
@@ -1430,7 +1440,7 @@ namespace OBRETIX.Core
                         betfairEvent.AddMarket(market);
                         if (market.LastMarketChange != null)
                         {
-                            bagItems.Add(new BagItem(market, market.LastMarketChange));
+                            bagItems.Enqueue(new BagItem(market, market.LastMarketChange));
                         }
                     }
                     betfairEvent.HasVideo = false;
@@ -1475,7 +1485,7 @@ namespace OBRETIX.Core
                         refreshMarkets.Add(market);
                         if (market.LastMarketChange != null)
                         {
-                            bagItems.Add(new BagItem(market, market.LastMarketChange));
+                            bagItems.Enqueue(new BagItem(market, market.LastMarketChange));
                         }
                     }
                 }
@@ -2108,10 +2118,10 @@ namespace OBRETIX.Core
                                 bet.Odd = trailingOdd;
                             }
                             // A back stop fires when the lay price falls to or below its odd. A
-                            // lay stop fires when the back price rises to or above its odd. The
-                            // comparisons with a null price are false, so no price means no
-                            // trigger.
-                            if (bet.Side == Side.BACK && sel.LayOdd != null && sel.LayOdd <= bet.Odd ||
+                            // lay stop fires when the back price rises to or above its odd. No
+                            // price means no trigger, and a stop needs the back price it is placed
+                            // at.
+                            if (bet.Side == Side.BACK && sel.LayOdd != null && sel.BackOdd != null && sel.LayOdd <= bet.Odd ||
                                 bet.Side == Side.LAY && sel.BackOdd != null && sel.BackOdd >= bet.Odd)
                             {
                                 // The placed odd is always the current back price, whichever side
@@ -2182,9 +2192,12 @@ namespace OBRETIX.Core
                             removeBets.Add(bet);
                         }
                     }
-                    foreach (Bet bet in removeBets)
+                    lock (_scheduleBets)
                     {
-                        scheduleBets.Remove(bet);
+                        foreach (Bet bet in removeBets)
+                        {
+                            scheduleBets.Remove(bet);
+                        }
                     }
 
                     #endregion
@@ -2543,10 +2556,9 @@ namespace OBRETIX.Core
                 // Every stake is checked before any bet is marked as processing.
                 foreach (var b in bets)
                 {
-                    betsCount++;
                     // Temporary local id so the bet can be tracked as processing until the server
                     // returns an offer id.
-                    b.Id = betsCount.ToString();
+                    b.Id = Interlocked.Increment(ref betsCount).ToString();
                     market.ProcessingBetsAdd(b);
                     long ticks = DateTime.Now.Ticks;
                     WhiteLabelApi.TO.BetRequest betRequest = new WhiteLabelApi.TO.BetRequest()
@@ -2655,7 +2667,7 @@ namespace OBRETIX.Core
                                 }
                             }
 
-                            await Task.Delay(betResults.BetDelay);
+                            await Task.Delay(betResults.BetDelay * 1000);
 
                             // New offer ids are registered as pending so RefreshBets starts
                             // polling them.
@@ -2893,7 +2905,7 @@ namespace OBRETIX.Core
 
                 if (allMarkets.TryGetValue(mc.Id, out var market))
                 {
-                    bagItems.Add(new BagItem(market, mc));
+                    bagItems.Enqueue(new BagItem(market, mc));
                 }
             }
             catch (Exception)
@@ -3420,9 +3432,8 @@ namespace OBRETIX.Core
                     sel.RefreshOpenStakes(dictBack, dictLay);
                 }
 
-                // Same profit rebuild as the training-mode pass. Selections not in this change
-                // keep their bets but are only affected through the one-winner adjustments of the
-                // others.
+                // Same profit rebuild as the training-mode pass: every selection is rebuilt from
+                // its own bets, whichever selections this change names.
                 if (!market.IsLine)
                 {
                     foreach (Selection selb in market.Selections)
@@ -3430,7 +3441,7 @@ namespace OBRETIX.Core
                         selb.ProfitAux = 0;
                         selb.ProfitIfLoseAux = 0;
                     }
-                    foreach (var orderMarket in items)
+                    foreach (var orderMarket in market.Selections)
                     {
                         Selection sel = market.Selections.FirstOrDefault(l => l.Key == orderMarket.Key);
                         if (sel == null)
