@@ -3441,14 +3441,8 @@ namespace OBRETIX.Core
                         selb.ProfitAux = 0;
                         selb.ProfitIfLoseAux = 0;
                     }
-                    foreach (var orderMarket in market.Selections)
+                    foreach (Selection sel in market.Selections)
                     {
-                        Selection sel = market.Selections.FirstOrDefault(l => l.Key == orderMarket.Key);
-                        if (sel == null)
-                        {
-                            continue;
-                        }
-
                         double layOdd = 0;
                         double layStake = 0;
 
