@@ -185,11 +185,11 @@ namespace OBRETIX.Core
             listEventTypes = new ObservableCollection<EventType>();
 
             // All timers are created disarmed. ProcessLogin starts them and Logout stops them.
-            clearTimer = new Timer(new TimerCallback(ClearCallback), null, Timeout.Infinite, Timeout.Infinite);
-            refreshMarketStreamTimer = new Timer(new TimerCallback(RefreshMarketStreamCallback), null, Timeout.Infinite, Timeout.Infinite);
-            refreshBetsTimer = new Timer(new TimerCallback(RefreshBetsCallback), null, Timeout.Infinite, Timeout.Infinite);
-            refreshTokenTimer = new Timer(new TimerCallback(RefreshTokenCallback), null, Timeout.Infinite, Timeout.Infinite);
-            refreshBagTimer = new Timer(new TimerCallback(RefreshBagCallback), null, Timeout.Infinite, Timeout.Infinite);
+            clearTimer = new Timer(ClearCallback, null, Timeout.Infinite, Timeout.Infinite);
+            refreshMarketStreamTimer = new Timer(RefreshMarketStreamCallback, null, Timeout.Infinite, Timeout.Infinite);
+            refreshBetsTimer = new Timer(RefreshBetsCallback, null, Timeout.Infinite, Timeout.Infinite);
+            refreshTokenTimer = new Timer(RefreshTokenCallback, null, Timeout.Infinite, Timeout.Infinite);
+            refreshBagTimer = new Timer(RefreshBagCallback, null, Timeout.Infinite, Timeout.Infinite);
             bagItems = new ConcurrentQueue<BagItem>();
 
             marketInfoIdsCall = new ConcurrentDictionary<string, string>();
@@ -285,7 +285,7 @@ namespace OBRETIX.Core
                 // Captured before GetMarket runs, because GetMarket inserts into allMarkets and a
                 // later check would then always report true.
                 bool exists = allMarkets.ContainsKey(marketId);
-                if (!allMarkets.ContainsKey(marketId))
+                if (!exists)
                 {
                     market = await GetMarket(marketId);
                 }
@@ -413,7 +413,7 @@ namespace OBRETIX.Core
             }
             catch (Exception ex)
             {
-                logger.SetLog("RemoveFilterMarkets", 0, ex, MethodBase.GetCurrentMethod().Name.ToString());
+                logger.SetLog("RemoveFilterMarkets", 0, ex, MethodBase.GetCurrentMethod().Name);
             }
         }
 
@@ -541,7 +541,7 @@ namespace OBRETIX.Core
             }
             catch (Exception ex)
             {
-                logger.SetLog("GetBetfairRunnerImage", 0, ex, MethodBase.GetCurrentMethod().Name.ToString());
+                logger.SetLog("GetBetfairRunnerImage", 0, ex, MethodBase.GetCurrentMethod().Name);
             }
         }
 
@@ -562,7 +562,7 @@ namespace OBRETIX.Core
             }
             catch (Exception ex)
             {
-                logger.SetLog("GetGreyhoundImage", 0, ex, MethodBase.GetCurrentMethod().Name.ToString());
+                logger.SetLog("GetGreyhoundImage", 0, ex, MethodBase.GetCurrentMethod().Name);
             }
         }
 
@@ -583,7 +583,7 @@ namespace OBRETIX.Core
             }
             catch (Exception ex)
             {
-                logger.SetLog("GetGreyhoundAUSImage", 0, ex, MethodBase.GetCurrentMethod().Name.ToString());
+                logger.SetLog("GetGreyhoundAUSImage", 0, ex, MethodBase.GetCurrentMethod().Name);
             }
         }
 
@@ -647,8 +647,7 @@ namespace OBRETIX.Core
                     {
                         oldMarket.Dispose();
                     }
-                    bool oldBool;
-                    subscribeMarketIds.TryRemove(key, out oldBool);
+                    subscribeMarketIds.TryRemove(key, out _);
                     marketFullIdsCall.TryRemove(key, out _);
                 }
 
@@ -656,7 +655,7 @@ namespace OBRETIX.Core
             }
             catch (Exception ex)
             {
-                logger.SetLog("clearData", 0, ex, MethodBase.GetCurrentMethod().Name.ToString());
+                logger.SetLog("clearData", 0, ex, MethodBase.GetCurrentMethod().Name);
             }
         }
 
@@ -987,19 +986,19 @@ namespace OBRETIX.Core
                         };
                         if (eventType.Children != null && eventType.Children.Count > 0)
                         {
-                            foreach (var children in eventType.Children)
+                            foreach (var child in eventType.Children)
                             {
-                                title = locale == "pt" ? children.Translations.Pt : children.Translations.En;
-                                itemTitle = children.Type == "RACE" && !menuItem.Id.StartsWith("tc-") ? $"{children.StartTime:HH:mm} {title}" : title;
-                                var itemChildren = new TreeItem(this, children.Id, itemTitle.Trim(), children.Type, children.EventTypeId);
+                                title = locale == "pt" ? child.Translations.Pt : child.Translations.En;
+                                itemTitle = child.Type == "RACE" && !menuItem.Id.StartsWith("tc-") ? $"{child.StartTime:HH:mm} {title}" : title;
+                                var childItem = new TreeItem(this, child.Id, itemTitle.Trim(), child.Type, child.EventTypeId);
                                 // Races keep the server order. Other items go through AddByTitle.
-                                if (children.Type == "RACE")
+                                if (child.Type == "RACE")
                                 {
-                                    item.Children.Add(itemChildren);
+                                    item.Children.Add(childItem);
                                 }
                                 else
                                 {
-                                    item.AddByTitle(itemChildren);
+                                    item.AddByTitle(childItem);
                                 }
                             }
                         }
@@ -1065,18 +1064,18 @@ namespace OBRETIX.Core
 
                         if (eventType.Children != null && eventType.Children.Count > 0)
                         {
-                            foreach (var children in eventType.Children)
+                            foreach (var child in eventType.Children)
                             {
-                                title = locale == "pt" ? children.Translations.Pt : children.Translations.En;
-                                itemTitle = children.Type == "RACE" && !menuItem.Id.StartsWith("tc-") ? $"{children.StartTime:HH:mm} {title}" : title;
-                                var itemChildren = new TreeItem(this, children.Id, itemTitle.Trim(), children.Type, children.EventTypeId);
-                                if (children.Type == "RACE")
+                                title = locale == "pt" ? child.Translations.Pt : child.Translations.En;
+                                itemTitle = child.Type == "RACE" && !menuItem.Id.StartsWith("tc-") ? $"{child.StartTime:HH:mm} {title}" : title;
+                                var childItem = new TreeItem(this, child.Id, itemTitle.Trim(), child.Type, child.EventTypeId);
+                                if (child.Type == "RACE")
                                 {
-                                    item.Children.Add(itemChildren);
+                                    item.Children.Add(childItem);
                                 }
                                 else
                                 {
-                                    item.AddByTitle(itemChildren);
+                                    item.AddByTitle(childItem);
                                 }
                             }
                         }
@@ -1208,7 +1207,7 @@ namespace OBRETIX.Core
             }
             catch (Exception ex)
             {
-                logger.SetLog("refreshFilters", DateTime.Now.Subtract(start).TotalMilliseconds, ex, MethodBase.GetCurrentMethod().Name.ToString());
+                logger.SetLog("refreshFilters", DateTime.Now.Subtract(start).TotalMilliseconds, ex, MethodBase.GetCurrentMethod().Name);
             }
         }
 
@@ -1232,7 +1231,7 @@ namespace OBRETIX.Core
             }
             catch (Exception ex)
             {
-                logger.SetLog("refreshFilter", DateTime.Now.Subtract(initDate).TotalMilliseconds, ex, MethodBase.GetCurrentMethod().Name.ToString());
+                logger.SetLog("refreshFilter", DateTime.Now.Subtract(initDate).TotalMilliseconds, ex, MethodBase.GetCurrentMethod().Name);
             }
         }
         
@@ -1295,8 +1294,8 @@ namespace OBRETIX.Core
                     if (menuItems != null)
                     {
                         int order = 0;
-                        var markets2 = menuItems.Where(l => l.Events != null).SelectMany(l => l.Events).SelectMany(l => l.Markets).OrderBy(l => l.StartTime).Take(20);
-                        foreach (var market in markets2)
+                        var raceMarkets = menuItems.Where(l => l.Events != null).SelectMany(l => l.Events).SelectMany(l => l.Markets).OrderBy(l => l.StartTime).Take(20);
+                        foreach (var market in raceMarkets)
                         {
                             MarketInfo info;
                             if (!list.TryGetValue(market.Id, out info))
@@ -1795,16 +1794,16 @@ namespace OBRETIX.Core
                     {
                         // Sum of implied probabilities of active runners, e.g. back odds 2.0 and
                         // 4.0 give 0.5 + 0.25 = 0.75.
-                        double backOuround = 0;
-                        double layOuround = 0;
+                        double backOverround = 0;
+                        double layOverround = 0;
                         foreach (var sel in market.Selections)
                         {
                             if (sel.Status == RunnerStatus.ACTIVE)
                             {
                                 // This parses as (1 / odd) ?? 1, so a runner with no price adds 1
                                 // to the total.
-                                backOuround += 1 / sel.BackOdd ?? 1;
-                                layOuround += 1 / sel.LayOdd ?? 1;
+                                backOverround += 1 / sel.BackOdd ?? 1;
+                                layOverround += 1 / sel.LayOdd ?? 1;
                             }
                             if (market.EventTypeId == "7")
                             {
@@ -1833,8 +1832,8 @@ namespace OBRETIX.Core
                             sel.AvgWom.Add(sel.Wom);
                         }
 
-                        market.BackOverround = backOuround;
-                        market.LayOverround = layOuround;
+                        market.BackOverround = backOverround;
+                        market.LayOverround = layOverround;
 
                         // In training mode no bets stream comes in, so profit per selection is
                         // rebuilt here from market.Bets, the same way
@@ -2062,8 +2061,7 @@ namespace OBRETIX.Core
 
                     // Stop-loss bets stay local until the price crosses their trigger. Then they
                     // are sent as normal bets and dropped from the list.
-                    var sels = market.Selections.Where(l => l.StopLossBets != null && l.StopLossBets.Count > 0);
-                    foreach (Selection sel in sels.Where(l => l.StopLossBets != null && l.StopLossBets.Count > 0))
+                    foreach (Selection sel in market.Selections.Where(l => l.StopLossBets != null && l.StopLossBets.Count > 0))
                     {
                         List<Bet> remove = new List<Bet>();
                         foreach (Bet bet in sel.StopLossBets)
@@ -2327,8 +2325,8 @@ namespace OBRETIX.Core
                         if (sel.SessionProfit <= 0)
                         {
                             // With no back price, 1.01 is used as the divisor.
-                            double backOdd = (sel.BackOdd != null) ? (double)sel.BackOdd : Convert.ToDouble(1.01, CultureInfo.InvariantCulture);
-                            double betLay = Math.Round(Math.Abs((double)sel.SessionProfit) / backOdd, 2);
+                            double backOdd = (sel.BackOdd != null) ? (double)sel.BackOdd : 1.01;
+                            double betLay = Math.Round(Math.Abs(sel.SessionProfit) / backOdd, 2);
                             betLay = (betLay < minimumStake) && (backOdd == 1000) ? 0 : betLay;
 
                             isMiddle = isMiddle || betLay >= 0.01;
@@ -2337,8 +2335,8 @@ namespace OBRETIX.Core
                         }
                         else if (sel.SessionProfit > 0)
                         {
-                            double layOdd = (sel.LayOdd != null) ? (double)sel.LayOdd : Convert.ToDouble(1000);
-                            double betBack = Math.Round(Math.Abs((double)sel.SessionProfit) / layOdd, 2);
+                            double layOdd = (sel.LayOdd != null) ? (double)sel.LayOdd : 1000;
+                            double betBack = Math.Round(Math.Abs(sel.SessionProfit) / layOdd, 2);
                             betBack = (betBack < minimumStake) && (layOdd == 1.01) ? 0 : betBack;
 
                             isMiddle = isMiddle || betBack >= 0.01;
@@ -2443,7 +2441,7 @@ namespace OBRETIX.Core
             }
             catch (Exception ex)
             {
-                logger.SetLog("CheckHedge", 0, ex, MethodBase.GetCurrentMethod().Name.ToString());
+                logger.SetLog("CheckHedge", 0, ex, MethodBase.GetCurrentMethod().Name);
             }
         }
 
@@ -2457,7 +2455,7 @@ namespace OBRETIX.Core
             {
                 if (!market.IsLine && market.HasCashOut && DateTime.Now > market.CashoutDate)
                 {
-                    market.CashoutDate = DateTime.Now.AddSeconds(market.BetDelay + 5);// CashoutDate
+                    market.CashoutDate = DateTime.Now.AddSeconds(market.BetDelay + 5);
                     // Unless unmatched bets are kept, all tick-offset and stop-loss markers and
                     // pending stop bets are cleared, and unmatched bets are cancelled before
                     // hedging.
@@ -2529,7 +2527,7 @@ namespace OBRETIX.Core
             }
             catch (Exception ex)
             {
-                logger.SetLog("CashOut", 0, ex, MethodBase.GetCurrentMethod().Name.ToString());
+                logger.SetLog("CashOut", 0, ex, MethodBase.GetCurrentMethod().Name);
             }
         }
 
@@ -2606,7 +2604,7 @@ namespace OBRETIX.Core
                     {
                         if (betResults.Status != "OK")
                         {
-                            logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName.ToString(), "PlaceBet: " + betResults.Status + "  >  " + betResults.Error, betResults.Status);
+                            logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName, "PlaceBet: " + betResults.Status + "  >  " + betResults.Error, betResults.Status);
                             //update user on error screen
                             cashOut.IsBetfairErrorsVisible = true;
                             cashOut.ErrorBetfair = betResults.Status + "  >  " + betResults.Error;
@@ -2680,14 +2678,14 @@ namespace OBRETIX.Core
                     }
                     else
                     {
-                        logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName.ToString(), "PlaceBet: Timeout  >  An error occurred while placing bet. Please try again.", "Timeout");
+                        logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName, "PlaceBet: Timeout  >  An error occurred while placing bet. Please try again.", "Timeout");
                         cashOut.IsBetfairErrorsVisible = true;
                         cashOut.ErrorBetfair = "Timeout  >  An error occurred while placing bet. Please try again.";
                     }
                 }
                 catch (Exception ex)
                 {
-                    logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName.ToString(), "PlaceBet: Error  >  " + ex.Message, "Error");
+                    logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName, "PlaceBet: Error  >  " + ex.Message, "Error");
                     cashOut.IsBetfairErrorsVisible = true;
                     cashOut.ErrorBetfair = "Error  >  " + ex.Message;
                 }
@@ -2703,7 +2701,7 @@ namespace OBRETIX.Core
             catch (Exception ex)
             {
 
-                logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName.ToString(), "PlaceBet: Error  >  " + ex.Message, "Error");
+                logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName, "PlaceBet: Error  >  " + ex.Message, "Error");
                 cashOut.IsBetfairErrorsVisible = true;
                 cashOut.ErrorBetfair = "Error  >  " + ex.Message;
             }
@@ -2763,7 +2761,7 @@ namespace OBRETIX.Core
                 {
                     if (cancelResult.Status != "OK")
                     {
-                        logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName.ToString(), "CancelBet: " + cancelResult.Status + "  >  " + cancelResult.Error, cancelResult.Status);
+                        logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName, "CancelBet: " + cancelResult.Status + "  >  " + cancelResult.Error, cancelResult.Status);
                         cashOut.IsBetfairErrorsVisible = true;
                         cashOut.ErrorBetfair = cancelResult.Status + "  >  " + cancelResult.Error;
                         foreach (Bet bet in bets)
@@ -2783,7 +2781,7 @@ namespace OBRETIX.Core
                 }
                 else
                 {
-                    logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName.ToString(), "CancelBet: Timeout > An error occurred while canceling bet.Please try again.", "Timeout");
+                    logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName, "CancelBet: Timeout > An error occurred while canceling bet.Please try again.", "Timeout");
                     cashOut.IsBetfairErrorsVisible = true;
                     cashOut.ErrorBetfair = "Timeout  >  An error occurred while canceling bet. Please try again.";
                     foreach (Bet bet in bets)
@@ -2794,7 +2792,7 @@ namespace OBRETIX.Core
             }
             catch (Exception ex)
             {
-                logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName.ToString(), "CancelBet: Error  >  " + ex.Message, "Error");
+                logger.SetLogBetfair(MethodBase.GetCurrentMethod().ReflectedType.FullName, "CancelBet: Error  >  " + ex.Message, "Error");
                 cashOut.IsBetfairErrorsVisible = true;
                 cashOut.ErrorBetfair = "Error  >  " + ex.Message;
                 foreach (Bet bet in bets)
@@ -2813,7 +2811,7 @@ namespace OBRETIX.Core
             TO.Version version = null;
             try
             {
-                VersionResult result = await Task.Run(() => { return wtClient.CheckVersionWhiteLabel(); });
+                VersionResult result = await Task.Run(() => wtClient.CheckVersionWhiteLabel());
                 if (result != null)
                 {
                     version = new TO.Version();
@@ -2836,7 +2834,7 @@ namespace OBRETIX.Core
             Notification notification = null;
             try
             {
-                var result = await Task.Run(() => { return wtClient.CheckNotification(); });
+                var result = await Task.Run(() => wtClient.CheckNotification());
                 if (result != null)
                 {
                     notification = new Notification();
@@ -2860,7 +2858,7 @@ namespace OBRETIX.Core
             Licence licence = null;
             try
             {
-                LicenceResult result = await Task.Run(() => { return wtClient.CheckUserLicence(vendorClientId); });
+                LicenceResult result = await Task.Run(() => wtClient.CheckUserLicence(vendorClientId));
                 if (result != null)
                 {
                     // A licence is returned only with a profile id and a renewal date. The user's
@@ -3232,7 +3230,7 @@ namespace OBRETIX.Core
                 // The first message only primes the market. HasBetfairState becomes true from the
                 // second message on.
                 market.Validation++;
-                market.HasBetfairState = market.Validation > 1 ? true : false;
+                market.HasBetfairState = market.Validation > 1;
 
                 if (change.Rc == null)
                 {
@@ -3242,7 +3240,7 @@ namespace OBRETIX.Core
                 {
                     // A runner change without handicap matches the first selection with that id,
                     // whatever its handicap.
-                    Selection sel = market.Selections.FirstOrDefault(l => l.Id == runnerChange.Id && ((runnerChange.Hc == null ? true : l.Handicap == runnerChange.Hc)));
+                    Selection sel = market.Selections.FirstOrDefault(l => l.Id == runnerChange.Id && (runnerChange.Hc == null || l.Handicap == runnerChange.Hc));
 
                     if (sel != null)
                     {
@@ -3338,8 +3336,8 @@ namespace OBRETIX.Core
                                 Bet matched = market.Bets.FirstOrDefault(x => x.Id == order.Id);
                                 if (matched == null)
                                 {
-                                    double matchedOdd = order.AveragePrice != null ? Math.Round((double)order.AveragePrice, 2) : Math.Round((double)order.Price, 2);
-                                    matched = new Bet(order.Id, "", market.Id, sel.Id, sel.Name, order.Side, matchedOdd, (double)order.SizeMatched, order.PersistenceType, order.Handicap, order.PlacedDate, market.IsLine);
+                                    double matchedOdd = order.AveragePrice != null ? Math.Round((double)order.AveragePrice, 2) : Math.Round(order.Price, 2);
+                                    matched = new Bet(order.Id, "", market.Id, sel.Id, sel.Name, order.Side, matchedOdd, order.SizeMatched, order.PersistenceType, order.Handicap, order.PlacedDate, market.IsLine);
                                     market.MatchedBetsAdd(matched);
                                     newMatched = true;
                                 }
@@ -3347,8 +3345,8 @@ namespace OBRETIX.Core
                                 {
                                     // For a new match the whole size counts. Otherwise only the
                                     // increase counts, e.g. 10 → 15 gives 5.
-                                    double matchedStake = newMatched ? matched.Stake : (double)order.SizeMatched - matched.Stake;
-                                    matched.Stake = (double)order.SizeMatched;
+                                    double matchedStake = newMatched ? matched.Stake : order.SizeMatched - matched.Stake;
+                                    matched.Stake = order.SizeMatched;
                                     // Sounds are only for bets placed after runDate.
                                     if (runDate < matched.PlacedDate && UserOptions.AllowSounds)
                                     {
@@ -3415,7 +3413,7 @@ namespace OBRETIX.Core
                                     // replaces a smaller one.
                                     if (addBet || b.Stake > order.SizeRemaining)
                                     {
-                                        b.Odd = Math.Round((double)order.Price, 2);
+                                        b.Odd = Math.Round(order.Price, 2);
                                         b.Stake = (double)order.SizeRemaining;
                                         b.PersistenceType = order.PersistenceType;
                                         market.ProcessingBetsRemove(b);
@@ -3427,8 +3425,8 @@ namespace OBRETIX.Core
 
                     // Open stakes summed per price, e.g. two backs at 3.0 with 5 and 7 left give
                     // 12. A price is marked persistent if any order at it persists.
-                    Dictionary<double, UnmatchedData> dictBack = orderMarket.UnmatchedOrders != null ? orderMarket.UnmatchedOrders.Where(l => (l.Status == "PLACED" || l.Status == "MATCHED") && l.Side == Side.BACK && l.SizeRemaining > 0).GroupBy(l => (double)l.Price).ToDictionary(l => l.Key, l => new UnmatchedData() { Unmatched = l.Sum(o => (double)o.SizeRemaining), IsPersist = l.Any(o => o.PersistenceType == PersistenceType.PERSIST) }) : new Dictionary<double, UnmatchedData>();
-                    Dictionary<double, UnmatchedData> dictLay = orderMarket.UnmatchedOrders != null ? orderMarket.UnmatchedOrders.Where(l => (l.Status == "PLACED" || l.Status == "MATCHED") && l.Side == Side.LAY && l.SizeRemaining > 0).GroupBy(l => (double)l.Price).ToDictionary(l => l.Key, l => new UnmatchedData() { Unmatched = l.Sum(o => (double)o.SizeRemaining), IsPersist = l.Any(o => o.PersistenceType == PersistenceType.PERSIST) }) : new Dictionary<double, UnmatchedData>();
+                    Dictionary<double, UnmatchedData> dictBack = orderMarket.UnmatchedOrders != null ? orderMarket.UnmatchedOrders.Where(l => (l.Status == "PLACED" || l.Status == "MATCHED") && l.Side == Side.BACK && l.SizeRemaining > 0).GroupBy(l => l.Price).ToDictionary(l => l.Key, l => new UnmatchedData() { Unmatched = l.Sum(o => (double)o.SizeRemaining), IsPersist = l.Any(o => o.PersistenceType == PersistenceType.PERSIST) }) : new Dictionary<double, UnmatchedData>();
+                    Dictionary<double, UnmatchedData> dictLay = orderMarket.UnmatchedOrders != null ? orderMarket.UnmatchedOrders.Where(l => (l.Status == "PLACED" || l.Status == "MATCHED") && l.Side == Side.LAY && l.SizeRemaining > 0).GroupBy(l => l.Price).ToDictionary(l => l.Key, l => new UnmatchedData() { Unmatched = l.Sum(o => (double)o.SizeRemaining), IsPersist = l.Any(o => o.PersistenceType == PersistenceType.PERSIST) }) : new Dictionary<double, UnmatchedData>();
                     sel.RefreshOpenStakes(dictBack, dictLay);
                 }
 
