@@ -1,5 +1,3 @@
-using OBRETIX.Core.TO;
-
 namespace OBRETIX.Core.TO
 {
     public class AlertRelation

@@ -755,7 +755,7 @@ namespace OBRETIX.Core.TO
             {
                 // True only for more than one competition, so a single competition counts as none
                 // here.
-                return this.competitions == null ? false : this.competitions.Count > 1;
+                return this.competitions != null && this.competitions.Count > 1;
             }
         }
 

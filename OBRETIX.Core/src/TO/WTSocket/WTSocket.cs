@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using WebSockets.Common;
-using OBRETIX.Core.TO.WTSocket;
 
 namespace OBRETIX.Core.TO.WTSocket
 {

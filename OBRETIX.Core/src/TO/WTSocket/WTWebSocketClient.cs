@@ -1,7 +1,6 @@
 using System.Text;
 using WebSockets.Client;
 using WebSockets.Common;
-using OBRETIX.Core.TO.WTSocket;
 
 namespace OBRETIX.Core.TO.WTSocket
 {
@@ -18,8 +17,8 @@ namespace OBRETIX.Core.TO.WTSocket
         /// </summary>
         public void Send(string text)
         {
-            var buffer = System.Text.Encoding.UTF8.GetBytes(text);
-            base.Send(WebSockets.Common.WebSocketOpCode.Text, buffer);
+            var buffer = Encoding.UTF8.GetBytes(text);
+            base.Send(WebSocketOpCode.Text, buffer);
         }
     }
 }

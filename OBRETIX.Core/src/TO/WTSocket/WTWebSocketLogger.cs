@@ -1,6 +1,5 @@
 using System;
 using WebSockets.Common;
-using OBRETIX.Core.TO.WTSocket;
 
 namespace OBRETIX.Core.TO.WTSocket
 {
